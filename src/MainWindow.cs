@@ -68,6 +68,8 @@ internal sealed class MainWindow : Form {
             work.Top + (work.Height - Height) / 2);
     }
 
+    private new int DeviceDpi { get { using (var graphics = CreateGraphics()) return (int)graphics.DpiX; } }
+
     private static string DeviceId() {
         using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
         using (var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
