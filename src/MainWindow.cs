@@ -188,7 +188,7 @@ internal sealed class MainWindow : Form {
         if (updating) return;
         updating = true;
         try {
-            if (await DesktopUpdate.Install(Origin, version, digest)) { Close(); return; }
+            if (await DesktopUpdate.Install(DesktopBuild.Origin, version, digest)) { Close(); return; }
         } catch (Exception) {
         } finally { updating = false; }
         // Failure is reported only while the app origin is still loaded.
