@@ -83,16 +83,15 @@ public class UpdateTests {
 
 	[Fact]
 	public void RefusesAWrongDigestAnUnexpectedZipOrBuild() {
-		byte[] exe = Build(2), zip = Zip(exe, Files);
+		byte[] exe = Build(2), zip = Zip(exe, Files), extra = Zip(exe, Files.Concat(new[] { "extra.dll" }).ToArray()),
+			missing = Zip(exe, Files.Take(4).ToArray()), wrongBuild = Zip(Build(3), Files);
 		using (var desktop = new Desktop()) {
 			desktop.Expect("navigated ");
 			foreach (var update in new[] {
-				new { Zip = zip, Digest = Sha(Placeholder) },
-				new { Zip = Zip(exe, Files.Concat(new[] { "extra.dll" }).ToArray()), Digest = "" },
-				new { Zip = Zip(exe, Files.Take(4).ToArray()), Digest = "" },
-				new { Zip = Zip(Build(3), Files), Digest = "" }
+				Tuple.Create(zip, Sha(Placeholder)), Tuple.Create(extra, Sha(extra)),
+				Tuple.Create(missing, Sha(missing)), Tuple.Create(wrongBuild, Sha(wrongBuild))
 			}) {
-				Update(desktop, update.Zip, update.Digest.Length == 0 ? Sha(update.Zip) : update.Digest);
+				Update(desktop, update.Item1, update.Item2);
 				desktop.Expect("execute window.receiveAppUpdate?.('desktopFailed')");
 				Assert.False(Directory.Exists(Path.Combine(desktop.Folder, "Windows版本", "2")));
 				Assert.False(desktop.Process.HasExited);

@@ -78,7 +78,6 @@ namespace Microsoft.Web.WebView2.WinForms {
 		public Uri Source { get; set; }
 
 		public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {
-			if (CoreWebView2 != null) return Task.FromResult(0);
 			CoreWebView2 = new CoreWebView2(this);
 			new Thread(() => {
 				string line;
