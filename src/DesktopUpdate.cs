@@ -112,8 +112,9 @@ static class DesktopUpdate {
 			// Every required file must have arrived, and the unpacked executable must carry the
 			// requested build.
 			if (expected.Count != 0 || ReadVersion(temp) != code) throw new InvalidDataException();
-			// The version folder appears only after full verification. The finally block removes
-			// the temp folder on any failure.
+			// The version folder appears only after full verification, replacing an incomplete or
+			// differing one. The finally block removes the temp folder on any failure.
+			if (Directory.Exists(target)) Directory.Delete(target, true);
 			Directory.Move(temp, target);
 			return target;
 		} finally { if (Directory.Exists(temp)) Directory.Delete(temp, true); }

@@ -234,7 +234,7 @@ internal sealed class MainWindow : Form {
                     return new {
                         status = (int)response.StatusCode,
                         type = response.Content.Headers.ContentType == null ? "application/octet-stream" : response.Content.Headers.ContentType.ToString(),
-                        setCookie = response.Headers.TryGetValues("Set-Cookie", out IEnumerable<string> cookies) ? cookies.FirstOrDefault() : null,
+                        setCookie = response.Headers.TryGetValues("Set-Cookie", out IEnumerable<string> cookies) ? string.Join("\n", cookies) : null,
                         data = Convert.ToBase64String(buffer.ToArray())
                     };
                 }
